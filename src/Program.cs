@@ -37,7 +37,7 @@ namespace NeoAuraC
                 Console.WriteLine("4. Show internet usage");
                 Console.WriteLine("5. Exit\n");
                 Console.WriteLine("Enter Number:");
-                // ReadLine returns null at end of input, which falls to the default case.
+                // ReadLine returns null at end of input, which exits like 5.
                 string choice = Console.ReadLine();
 
                 switch (choice)
@@ -55,6 +55,7 @@ namespace NeoAuraC
                         ShowInternetUsage();
                         break;
                     case "5":
+                    case null:
                         return;
                     default:
                         Console.WriteLine("Invalid option. Please try again.");
@@ -98,9 +99,16 @@ namespace NeoAuraC
 
             if (dnsAddresses != null)
             {
-                ChangeDnsServers(GetActiveNetworkInterfaceName(), dnsAddresses[0], dnsAddresses[1]);
-                Console.ForegroundColor = ConsoleColor.Green;
-                Console.WriteLine("\nDNS servers changed successfully!");
+                try
+                {
+                    ChangeDnsServers(GetActiveNetworkInterfaceName(), dnsAddresses[0], dnsAddresses[1]);
+                    Console.ForegroundColor = ConsoleColor.Green;
+                    Console.WriteLine("\nDNS servers changed successfully!");
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("\nDNS servers were not changed: " + ex.Message);
+                }
             }
             else
             {
@@ -143,14 +151,14 @@ namespace NeoAuraC
         }
 
         /// <summary>
-        /// Returns up to two DNS addresses of the first non-loopback interface that is up, joined
+        /// Returns up to two DNS addresses of the first non-loopback, non-tunnel interface that is up, joined
         /// by '\n'. It returns a status message instead when there is no such interface or it has
         /// no DNS servers.
         /// </summary>
         private static string GetLastTwoDNSAddresses()
         {
             var networkInterface = NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(ni => ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+                .FirstOrDefault(ni => ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback && ni.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
 
             if (networkInterface == null)
             {
@@ -239,8 +247,11 @@ namespace NeoAuraC
 
                 foreach (string dns in dnsAddresses)
                 {
-                    Ping pingSender = new Ping();
-                    PingReply reply = pingSender.Send(dns);
+                    PingReply reply;
+                    using (Ping pingSender = new Ping())
+                    {
+                        reply = pingSender.Send(dns);
+                    }
 
                     if (reply.Status == IPStatus.Success)
                     {
@@ -265,16 +276,16 @@ namespace NeoAuraC
 
         private static string GetActiveNetworkInterfaceName()
         {
-            // Takes the first interface that is up, and loopback is not excluded here. The adapter
-            // changed may therefore differ from the one GetLastTwoDNSAddresses reads.
+            // Takes the first interface that is up and is neither loopback nor a tunnel, the same
+            // adapter that GetLastTwoDNSAddresses reads.
             List<string> names = NetworkInterface.GetAllNetworkInterfaces()
-                .Where(ni => ni.OperationalStatus == OperationalStatus.Up)
+                .Where(ni => ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback && ni.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
                 .Select(ni => ni.Name)
                 .ToList();
 
             if (!names.Any())
             {
-                // Fallback adapter name, used only when no interface is up.
+                // Fallback adapter name, used only when no such interface is up.
                 return "Ethernet";
             }
 
@@ -283,7 +294,7 @@ namespace NeoAuraC
 
         /// <summary>
         /// Sets dns1 as the primary server and dns2 as the secondary on the named interface, using
-        /// two separate netsh calls.
+        /// two separate netsh calls. It throws when netsh cannot be started or fails.
         /// </summary>
         private static void ChangeDnsServers(string interfaceName, string dns1, string dns2)
         {
@@ -300,14 +311,21 @@ namespace NeoAuraC
         private static void ExecuteNetshCommand(string arguments)
         {
             // The "runas" verb only takes effect when UseShellExecute is true; it asks for
-            // elevation, which netsh needs to change DNS settings. WaitForExit keeps the two netsh
-            // calls in order.
-            Process.Start(new ProcessStartInfo("netsh", arguments)
+            // elevation, which netsh needs to change DNS settings. Declining it makes Process.Start
+            // throw. WaitForExit keeps the two netsh calls in order, and a failed call stops the next.
+            using (Process process = Process.Start(new ProcessStartInfo("netsh", arguments)
             {
                 Verb = "runas",
                 CreateNoWindow = true,
                 UseShellExecute = true
-            }).WaitForExit();
+            }))
+            {
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException($"netsh exited with code {process.ExitCode}.");
+                }
+            }
         }
     }
 }

@@ -19,11 +19,11 @@ namespace NeoAuraC.Tests
 
         public void Dispose() => File.Delete(resolvConf);
 
-        private string Run(string resolvConfText, string input)
+        private string Run(string resolvConfText, string input, string unshareOptions = "-m")
         {
             File.WriteAllText(resolvConf, resolvConfText);
             var info = new ProcessStartInfo("unshare",
-                $"-m sh -c 'mount --bind \"$0\" /etc/resolv.conf && exec mono \"$1\"' \"{resolvConf}\" \"{Path.Combine(OutputFolder, "Program.exe")}\"")
+                $"{unshareOptions} sh -c 'mount --bind \"$0\" /etc/resolv.conf && exec mono \"$1\"' \"{resolvConf}\" \"{Path.Combine(OutputFolder, "Program.exe")}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -95,6 +95,13 @@ namespace NeoAuraC.Tests
             Assert.Contains("Current DNS addresses:\n94.140.14.14\n94.140.15.15\n", output);
             Assert.Contains("Invalid DNS choice.", output);
             Assert.Equal("options ndots:1\nnameserver 94.140.14.14\nnameserver 94.140.15.15\n", File.ReadAllText(resolvConf));
+
+            // With no adapter up, in a network namespace of its own, netsh is given a name that
+            // doesn't exist and fails.
+            output = Run("nameserver 127.0.0.1\n", "2\n4\n5\n", "-m -n");
+            Assert.Contains("DNS servers were not changed: netsh exited with code 1.", output);
+            Assert.DoesNotContain("DNS servers changed successfully!", output);
+            Assert.Equal("nameserver 127.0.0.1\n", File.ReadAllText(resolvConf));
         }
     }
 }
