@@ -151,9 +151,9 @@ namespace NeoAuraC
         }
 
         /// <summary>
-        /// Returns up to two DNS addresses of the first non-loopback, non-tunnel interface that is up, joined
-        /// by '\n'. It returns a status message instead when there is no such interface or it has
-        /// no DNS servers.
+        /// Returns up to two DNS addresses of the first non-loopback, non-tunnel interface that is
+        /// up, joined by '\n'. It returns a status message instead when there is no such interface
+        /// or it has no DNS servers.
         /// </summary>
         private static string GetLastTwoDNSAddresses()
         {
