@@ -16,7 +16,7 @@ namespace NeoAuraC
 
         private static async Task Main(string[] args)
         {
-            Console.Title = $@"NeoAura";
+            Console.Title = "NeoAura";
             Console.ForegroundColor = ConsoleColor.Magenta;
             Console.SetCursorPosition(50, 0);
             Console.WriteLine("NeoAura");
