@@ -158,7 +158,7 @@ namespace NeoAuraC
         private static string GetLastTwoDNSAddresses()
         {
             var networkInterface = NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(ni => ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback && ni.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
+                .FirstOrDefault(IsActiveAdapter);
 
             if (networkInterface == null)
             {
@@ -274,12 +274,17 @@ namespace NeoAuraC
             }
         }
 
+        // An adapter whose DNS is shown and changed: up, and neither loopback nor a tunnel.
+        private static bool IsActiveAdapter(NetworkInterface ni)
+        {
+            return ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback && ni.NetworkInterfaceType != NetworkInterfaceType.Tunnel;
+        }
+
         private static string GetActiveNetworkInterfaceName()
         {
-            // Takes the first interface that is up and is neither loopback nor a tunnel, the same
-            // adapter that GetLastTwoDNSAddresses reads.
+            // Takes the first active adapter, the same one that GetLastTwoDNSAddresses reads.
             List<string> names = NetworkInterface.GetAllNetworkInterfaces()
-                .Where(ni => ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback && ni.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
+                .Where(IsActiveAdapter)
                 .Select(ni => ni.Name)
                 .ToList();
 
